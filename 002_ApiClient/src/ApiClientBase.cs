@@ -43,6 +43,22 @@ namespace Api.Client
         }
 
         /// <summary>
+        /// As SendRequestAsync, then the body of a successful response is decoded as T.
+        /// </summary>
+        protected async Task<T> SendRequestAsync<T>(HttpMethod method, string url, CancellationToken cancellationToken, Action<HttpRequestMessage> builder)
+        {
+            using(HttpRequestMessage requestMessage = new HttpRequestMessage(method, url))
+            {
+                builder(requestMessage);
+                using(HttpResponseMessage responseMessage = await Send(requestMessage, cancellationToken))
+                {
+                    await ProcessResponse(responseMessage);
+                    return await Decode<T>(responseMessage.Content);
+                }
+            }
+        }
+
+        /// <summary>
         /// Only HttpRequestException is wrapped. Cancellation and timeout exceptions pass through
         /// to the caller unchanged.
         /// </summary>

@@ -66,5 +66,16 @@ namespace Api.Client
                     requestMessage.Content = CreateJsonContent(query);
                 });
         }
+
+        public override Task<string> GetTextAsync(string value, CancellationToken cancellationToken)
+        {
+            return SendRequestAsync<string>(HttpMethod.Get, value, cancellationToken, requestMessage => { });
+        }
+
+        public override Task<string> GetTextWithTokenAsync(string value, string token, CancellationToken cancellationToken)
+        {
+            return SendRequestAsync<string>(HttpMethod.Get, value, cancellationToken,
+                requestMessage => PatchRequestHeaders(requestMessage, token, Profile));
+        }
     }
 }
