@@ -1,4 +1,5 @@
 using System;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Api.Client;
@@ -13,7 +14,7 @@ namespace Example
     {
         private static async Task Main(string[] args)
         {
-            string vid = args[0], tosVersion = args[1], uid = args[2];
+            string vid = args[0], tosVersion = args[1], uid = args[2], webSocketUrl = args[3];
             CancellationToken cancellationToken = CancellationToken.None;
             var client = new HttpApiClient();
             try
@@ -31,6 +32,22 @@ namespace Example
             catch (StatusCodeError e)
             {
                 Console.WriteLine($"{e.GetType().Name}: {e.StatusCode}");
+            }
+
+            TimeSpan timeout = TimeSpan.FromSeconds(10);
+            using (var portable = new PortableWebSocketClient(webSocketUrl, timeout, cancellationToken))
+            {
+                portable.Send(Encoding.UTF8.GetBytes("queued before open"));
+                await portable.OpenAsync();
+                portable.Send(Encoding.UTF8.GetBytes("sent after open"));
+                Console.WriteLine("portable echo: " + Encoding.UTF8.GetString(await portable.ReceiveAsync()));
+                Console.WriteLine("portable echo: " + Encoding.UTF8.GetString(await portable.ReceiveAsync()));
+            }
+            using (var webSocket4Net = new WebSocketClient(webSocketUrl, timeout, cancellationToken))
+            {
+                await webSocket4Net.OpenAsync();
+                webSocket4Net.Send(Encoding.UTF8.GetBytes("through WebSocket4Net"));
+                Console.WriteLine("WebSocket4Net echo: " + Encoding.UTF8.GetString(await webSocket4Net.ReceiveAsync()));
             }
         }
     }

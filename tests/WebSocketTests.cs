@@ -1,0 +1,61 @@
+using System;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Api.Client;
+using Xunit;
+
+namespace Tests
+{
+    public class WebSocketTests
+    {
+        private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(5);
+        private readonly string echoUrl = LoopbackServer.Instance.BaseUrl.Replace("http", "ws") + "ws";
+
+        [Fact]
+        public async Task PortableClientSendsQueuedMessagesInOrderAndReceivesWholeMessages()
+        {
+            byte[] large = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray();
+            using (var client = new PortableWebSocketClient(echoUrl, Timeout, CancellationToken.None))
+            {
+                client.Send(Encoding.UTF8.GetBytes("before"));
+                await client.OpenAsync();
+                client.Send(Encoding.UTF8.GetBytes("after"));
+                client.Send(large);
+
+                Assert.True(client.IsOpen);
+                Assert.Equal("before", Encoding.UTF8.GetString(await client.ReceiveAsync()));
+                Assert.Equal("after", Encoding.UTF8.GetString(await client.ReceiveAsync()));
+                Assert.Equal(large, await client.ReceiveAsync());
+            }
+        }
+
+        [Fact]
+        public async Task WebSocket4NetClientReceivesTheEchoAndFailsOnceClosed()
+        {
+            using (var client = new WebSocketClient(echoUrl, Timeout, CancellationToken.None))
+            {
+                await client.OpenAsync();
+                client.Send(new byte[] { 1, 2, 3 });
+
+                Assert.True(client.IsOpen);
+                Assert.Equal(new byte[] { 1, 2, 3 }, await client.ReceiveAsync());
+                client.Close();
+                Exception error = await Record.ExceptionAsync(() => client.ReceiveAsync());
+                Assert.False(error is null or OperationCanceledException, "a receive on a closed connection fails at once");
+            }
+        }
+
+        [Fact]
+        public async Task WebSocket4NetClientFailsToOpenWhereNothingListens()
+        {
+            using (var client = new WebSocketClient($"ws://127.0.0.1:{LoopbackServer.FreePort()}/ws", Timeout, CancellationToken.None))
+            {
+                Exception error = await Record.ExceptionAsync(() => client.OpenAsync());
+
+                Assert.False(error is null or OperationCanceledException, "a refused open fails at once");
+            }
+        }
+    }
+}
