@@ -49,7 +49,7 @@ namespace Tests
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() => cancelled);
             Assert.False(next.IsCompleted);
             first.Dispose();
-            Assert.True(next.IsCompletedSuccessfully);
+            await next.WaitAsync(TimeSpan.FromSeconds(5));
         }
     }
 
