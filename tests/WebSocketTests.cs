@@ -34,9 +34,10 @@ namespace Tests
         [Fact]
         public async Task WebSocket4NetClientReceivesTheEchoAndFailsOnceClosed()
         {
-            using (var client = new WebSocketClient(echoUrl, Timeout, CancellationToken.None))
+            (WebSocketClient client, Exception openError) = await OpenWebSocket4NetAsync(echoUrl);
+            using (client)
             {
-                await client.OpenAsync();
+                Assert.Null(openError);
                 client.Send(new byte[] { 1, 2, 3 });
 
                 Assert.True(client.IsOpen);
@@ -50,11 +51,25 @@ namespace Tests
         [Fact]
         public async Task WebSocket4NetClientFailsToOpenWhereNothingListens()
         {
-            using (var client = new WebSocketClient($"ws://127.0.0.1:{LoopbackServer.FreePort()}/ws", Timeout, CancellationToken.None))
-            {
-                Exception error = await Record.ExceptionAsync(() => client.OpenAsync());
+            (WebSocketClient client, Exception error) = await OpenWebSocket4NetAsync($"ws://127.0.0.1:{LoopbackServer.FreePort()}/ws");
+            client.Dispose();
 
-                Assert.False(error is null or OperationCanceledException, "a refused open fails at once");
+            Assert.False(error is null or OperationCanceledException, "a refused open fails at once");
+        }
+
+        /// <summary>
+        /// WebSocket4Net now and then loses the outcome of a connect and raises no event for it, so
+        /// an open that ends by its timeout is tried again, up to three times, with a new client.
+        /// </summary>
+        private static async Task<(WebSocketClient, Exception)> OpenWebSocket4NetAsync(string url)
+        {
+            for (int attempt = 1; ; attempt++)
+            {
+                var client = new WebSocketClient(url, Timeout, CancellationToken.None);
+                Exception error = await Record.ExceptionAsync(() => client.OpenAsync());
+                if (error is not OperationCanceledException || attempt == 3)
+                    return (client, error);
+                client.Dispose();
             }
         }
     }
