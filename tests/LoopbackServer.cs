@@ -11,7 +11,8 @@ namespace Tests
 {
     /// <summary>
     /// The tests' own server on 127.0.0.1: answers what a test sets, records the last request and
-    /// echoes each WebSocket message. API_BASE_URL points at it from its first use on.
+    /// echoes each WebSocket message; on a path ending in "close" it closes after the first echo.
+    /// API_BASE_URL points at it from its first use on.
     /// </summary>
     internal class LoopbackServer
     {
@@ -88,6 +89,11 @@ namespace Tests
                     return;
                 }
                 await socket.SendAsync(new ArraySegment<byte>(buffer, 0, result.Count), result.MessageType, result.EndOfMessage, CancellationToken.None);
+                if (context.Request.Url.AbsolutePath.EndsWith("close"))
+                {
+                    await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+                    context.Response.Close();
+                }
             }
         }
     }

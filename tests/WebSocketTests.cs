@@ -49,6 +49,23 @@ namespace Tests
         }
 
         [Fact]
+        public async Task WebSocket4NetClientReturnsWhatArrivedBeforeTheServerClosed()
+        {
+            (WebSocketClient client, Exception openError) = await OpenWebSocket4NetAsync(echoUrl + "close");
+            using (client)
+            {
+                Assert.Null(openError);
+                client.Send(new byte[] { 4, 5 });
+                SpinWait.SpinUntil(() => !client.IsOpen, Timeout);
+
+                Assert.False(client.IsOpen);
+                Assert.Equal(new byte[] { 4, 5 }, await client.ReceiveAsync());
+                Exception error = await Record.ExceptionAsync(() => client.ReceiveAsync());
+                Assert.False(error is null or OperationCanceledException, "the receive after the last message fails at once");
+            }
+        }
+
+        [Fact]
         public async Task WebSocket4NetClientFailsToOpenWhereNothingListens()
         {
             (WebSocketClient client, Exception error) = await OpenWebSocket4NetAsync($"ws://127.0.0.1:{LoopbackServer.FreePort()}/ws");

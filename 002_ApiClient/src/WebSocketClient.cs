@@ -123,7 +123,7 @@ namespace Api.Client {
         return await Task.FromException<byte[]>(failReason);
       else if (cancellationToken.IsCancellationRequested)
         return await Task.FromCanceled<byte[]>(cancellationToken);
-      else if (!(IsOpen && recvBuff.TryDequeue(out var buff)))
+      else if (!recvBuff.TryDequeue(out var buff))
         return await Task.FromException<byte[]>(new Exception("WebSocket is failed."));
       else
         return await Task.FromResult(buff);
