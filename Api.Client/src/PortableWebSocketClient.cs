@@ -12,7 +12,7 @@ namespace Api.Client {
       this.cancellationToken = cancellationToken;
     }
 
-    protected virtual void Dispose3(bool disposing) {
+    protected virtual void Dispose(bool disposing) {
       if (!disposed) {
         if (disposing) {
           Close();
@@ -27,7 +27,7 @@ namespace Api.Client {
     }
 
     public void Dispose() {
-      Dispose3(disposing: true);
+      Dispose(disposing: true);
       GC.SuppressFinalize(this);
     }
 

@@ -26,7 +26,7 @@ namespace Api.Client {
     /// Closing comes first so handlers still running hit disposed semaphores and are swallowed by
     /// their catch blocks.
     /// </summary>
-    protected virtual void Dispose2(bool disposing) {
+    protected virtual void Dispose(bool disposing) {
       if (!disposed) {
         if (disposing) {
           Close();
@@ -39,7 +39,7 @@ namespace Api.Client {
     }
 
     public void Dispose() {
-      Dispose2(disposing: true);
+      Dispose(disposing: true);
       GC.SuppressFinalize(this);
     }
 
