@@ -18,7 +18,7 @@ namespace Api.Client {
           Close();
           // Waits for the send loop; after Abort its pending send fails and SendPendingAsync
           // returns.
-          receiveTask?.Wait();
+          sendTask?.Wait();
           webSocket.Dispose();
           sendSignal.Dispose();
         }
@@ -69,7 +69,7 @@ namespace Api.Client {
       sendSignal.Wait();
       try {
         if (InterlockedPreparePendingSend()) {
-          receiveTask = SendPendingAsync();
+          sendTask = SendPendingAsync();
         }
       }
       finally {
@@ -97,7 +97,7 @@ namespace Api.Client {
       sendSignal.Wait();
       try {
         if (InterlockedPrepareSend(buff)) {
-          receiveTask = SendPendingAsync();
+          sendTask = SendPendingAsync();
         }
       }
       finally {
@@ -221,7 +221,7 @@ namespace Api.Client {
     private byte[] recvBuffer = new byte[1024];
     private int recvOffset;
     private bool recvDone;
-    private Task receiveTask;
+    private Task sendTask;
     private bool sending = false;
     private bool disposed = false;
   }
