@@ -46,7 +46,7 @@ namespace Api.Client {
           sendSignal.Release();
         }
       }
-      catch (Exception ex) {
+      catch (Exception) {
         /* Disposed object */
       }
     }

@@ -47,7 +47,7 @@ namespace Api.Client {
       try {
         openSignal.Release();
       }
-      catch (Exception ex) {
+      catch (Exception) {
         /* Disposed object */
       }
     }
@@ -60,7 +60,7 @@ namespace Api.Client {
         // Both waiters are woken so a pending open or receive does not hang until its timeout.
         recvSignal.Release();
       }
-      catch (Exception ex) {
+      catch (Exception) {
         /* Disposed object */
       }
     }
@@ -70,7 +70,7 @@ namespace Api.Client {
         openSignal.Release();
         recvSignal.Release();
       }
-      catch (Exception ex) {
+      catch (Exception) {
         /* Disposed object */
       }
     }
@@ -82,7 +82,7 @@ namespace Api.Client {
         recvBuff.Enqueue(e.Data);
         recvSignal.Release();
       }
-      catch (Exception ex) {
+      catch (Exception) {
         /* Disposed object */
       }
     }
