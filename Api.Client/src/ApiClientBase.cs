@@ -96,12 +96,11 @@ namespace Api.Client
         /// </summary>
         protected HttpContent CreateJsonContent<T>(T value) {
             try {
-                StringContent content = new StringContent(global::ElectronService.Common.Serializer.Serialize(value)) {
+                return new StringContent(Serializer.Serialize(value)) {
                     Headers = { 
                         ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json") 
                     }
                 };
-                return content;
             } catch (Exception e) {
                 throw new ProtocolError("Encode failed", e);
             }

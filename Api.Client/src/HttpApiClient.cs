@@ -18,7 +18,7 @@ namespace Api.Client
         private readonly HttpClient _httpClient = new HttpClient();
         private readonly TimeSpan _timeout = TimeSpan.FromMinutes(1);
 
-        public HttpApiClient() : base()
+        public HttpApiClient()
         {
             // HttpClient rejects changes to BaseAddress and Timeout once it has sent a request, so
             // both are set here before any use. The one-minute timeout covers the whole request,
