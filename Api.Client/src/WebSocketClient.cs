@@ -109,8 +109,6 @@ namespace Api.Client {
         await Task.FromCanceled(cancellationToken);
       else if (!IsOpen)
         await Task.FromException(new Exception("WebSocket is failed."));
-      else
-        await Task.FromResult(true);
     }
 
     public async Task<byte[]> ReceiveAsync() {
@@ -126,7 +124,7 @@ namespace Api.Client {
       else if (!recvBuff.TryDequeue(out var buff))
         return await Task.FromException<byte[]>(new Exception("WebSocket is failed."));
       else
-        return await Task.FromResult(buff);
+        return buff;
     }
 
     public void Send(byte[] buff) {
