@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -80,10 +81,10 @@ namespace Api.Client
             // read. 503 must be tested before the general 5xx range to get the retryable type.
             // Other codes return without throwing and go on to body parsing.
             int statusCode = (int)responseMessage.StatusCode;
-            if (statusCode == 429)
+            if (statusCode == (int)HttpStatusCode.TooManyRequests)
             {
                 throw new ClientStatusError(statusCode);
-            } else if (statusCode == 503) {
+            } else if (statusCode == (int)HttpStatusCode.ServiceUnavailable) {
                 throw new RetryableStatusError(statusCode);
             } else if (statusCode >= 500 && statusCode <= 599) {
                 throw new StatusCodeError(statusCode);
