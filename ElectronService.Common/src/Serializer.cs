@@ -31,7 +31,7 @@ namespace ElectronService.Common
 
         public static void Serialize<T>(Stream stream, T value)
         {
-            // Never writes no "__type" hints, so the output is plain JSON; reading it back needs
+            // Writes no "__type" hints, so the output is plain JSON; reading it back needs
             // the exact T, not a base type.
             var settings = new DataContractJsonSerializerSettings()
             {
