@@ -170,8 +170,8 @@ namespace Api.Client
         }
         
         public abstract Task PingAsync(string ping_key, CancellationToken cancellationToken);
-        public abstract Task AcceptTosAsync(string vid, string status, CancellationToken cancellationToken);
-        public abstract Task<string> GetTextAsync(string value, CancellationToken cancellationToken);
-        public abstract Task<string> GetTextWithTokenAsync(string value, string token, CancellationToken cancellationToken);
+        public abstract Task AcceptTosAsync(string vid, string tosVersion, CancellationToken cancellationToken);
+        public abstract Task<string> GetTextAsync(string url, CancellationToken cancellationToken);
+        public abstract Task<string> GetTextWithTokenAsync(string url, string token, CancellationToken cancellationToken);
     }
 }

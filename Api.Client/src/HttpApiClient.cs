@@ -56,10 +56,10 @@ namespace Api.Client
                 requestMessage => { requestMessage.Content = CreateJsonContent(query); });
         }
 
-        public override Task AcceptTosAsync(string vid, string status, CancellationToken cancellationToken)
+        public override Task AcceptTosAsync(string vid, string tosVersion, CancellationToken cancellationToken)
         {
-            // The action is always "accepted"; the status argument is sent as the terms version.
-            TosActionRequest query = new TosActionRequest { Action = "accepted", TosVersion = status };
+            // The action is always "accepted".
+            TosActionRequest query = new TosActionRequest { Action = "accepted", TosVersion = tosVersion };
             return SendRequestAsync(HttpMethod.Post, $"api/v1/vids/{vid}/tos/actions", cancellationToken,
                 requestMessage => 
                 {
@@ -67,14 +67,14 @@ namespace Api.Client
                 });
         }
 
-        public override Task<string> GetTextAsync(string value, CancellationToken cancellationToken)
+        public override Task<string> GetTextAsync(string url, CancellationToken cancellationToken)
         {
-            return SendRequestAsync<string>(HttpMethod.Get, value, cancellationToken, requestMessage => { });
+            return SendRequestAsync<string>(HttpMethod.Get, url, cancellationToken, requestMessage => { });
         }
 
-        public override Task<string> GetTextWithTokenAsync(string value, string token, CancellationToken cancellationToken)
+        public override Task<string> GetTextWithTokenAsync(string url, string token, CancellationToken cancellationToken)
         {
-            return SendRequestAsync<string>(HttpMethod.Get, value, cancellationToken,
+            return SendRequestAsync<string>(HttpMethod.Get, url, cancellationToken,
                 requestMessage => PatchRequestHeaders(requestMessage, token, Profile));
         }
     }
